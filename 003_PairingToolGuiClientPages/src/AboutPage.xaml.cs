@@ -135,7 +135,7 @@ namespace PairingToolGuiClient.Pages
 
         private void CheckForUpdateBtnClick(object sender, RoutedEventArgs e)
         {
-            if (Utils.IsConnectedToInternet())
+            if (Service.Utilities.Utils.IsConnectedToInternet())
             {
                 // The check runs off the UI thread. The button state then follows the Global
                 // events, not this handler.

@@ -55,7 +55,7 @@ namespace PairingToolGuiClient.Pages
 
         private void SendBtnClick(object sender, RoutedEventArgs e)
         {
-            if (Utils.IsConnectedToInternet())
+            if (Service.Utilities.Utils.IsConnectedToInternet())
             {
                 Task.Run(() => SendFeedBack());
                 return;

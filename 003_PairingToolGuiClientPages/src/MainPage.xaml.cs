@@ -50,8 +50,8 @@ namespace PairingToolGuiClient.Pages
                 // the next update that reaches the code above.
                 if (Global.Status == ApplicationStatus.Deactive)
                 {
-                    if (Global.Config.DriverStatus == Config.DriverStatusType.DriverPluggedIn ||
-                        Global.Config.DriverStatus == Config.DriverStatusType.SourceCodeDriver)
+                    if (Global.Config.DriverStatus == Config.DriverStatusType.SuspendedInEnableMode ||
+                        Global.Config.DriverStatus == Config.DriverStatusType.SuspendedInDisableMode)
                     {
                         SetStatusText("Suspended by Card Reader Driver", "#FFCCCCCC");
                         this.Dispatcher.Invoke(() =>
@@ -85,7 +85,7 @@ namespace PairingToolGuiClient.Pages
                     });
                     // In ObrReady, any driver status other than DriverPluggedOut shows the page as
                     // disabled, with both buttons inactive.
-                    if (Global.Config.DriverStatus != Config.DriverStatusType.DriverPluggedOut)
+                    if (Global.Config.DriverStatus != Config.DriverStatusType.Enabled)
                     {
                         this.Dispatcher.Invoke(() =>
                         {
@@ -290,7 +290,8 @@ namespace PairingToolGuiClient.Pages
         }
 
         /// <summary>
-        /// Apart from the status-change guard, this handler takes no action.
+        /// Leaves OBR mode through the service, then reloads the configs in the background so the
+        /// status follows the service.
         /// </summary>
         private void BackToNormalModeBtnClick(object sender, RoutedEventArgs e)
         {
@@ -301,6 +302,17 @@ namespace PairingToolGuiClient.Pages
                                 "Please wait for the current status change operation to complete before initiating another action.",
                                 "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Stop);
                 return;
+            }
+            try
+            {
+                GrpcClients.ServiceManagerGrpcApi.DisableOBR();
+                Task.Run(() => Global.Init(false));
+            }
+            catch (Exception ex)
+            {
+                Log.Error(string.Format("Failed to leave OBR mode. Error: {0}", ex));
+                MessageBox.Show("Failed to leave OBR mode!\nPlease make sure DaldaBex Pairing Tool service is running.\n" +
+                    "Error: " + ex.Message, "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Stop);
             }
         }
 
@@ -320,8 +332,8 @@ namespace PairingToolGuiClient.Pages
             {
                 // With the card reader driver present, the switch is hidden and forced off, and
                 // the two text lines tell the user how to make the tool usable.
-                if (Global.Config.DriverStatus == Config.DriverStatusType.DriverPluggedIn ||
-                    Global.Config.DriverStatus == Config.DriverStatusType.SourceCodeDriver)
+                if (Global.Config.DriverStatus == Config.DriverStatusType.SuspendedInEnableMode ||
+                    Global.Config.DriverStatus == Config.DriverStatusType.SuspendedInDisableMode)
                 {
                     this.Dispatcher.Invoke(() =>
                     {

@@ -101,7 +101,7 @@ namespace PairingToolGuiClient.Pages
             {
                 try
                 {
-                    _api = new Api(Global.Config.TorvavoServerAddress, Global.Config.BaseUrlAddress, Global.Config.ServerType, Global.Config.Token, Utils.GetProxy(), false);
+                    _api = new Api(Global.Config.IdmpServerAddress, Global.Config.BaseUrlAddress, Global.Config.ServerType, Global.Config.Token, Utils.GetProxy(), false);
                     // This device is the baseline. Next treats a pairing as new only when the last
                     // paired device's PairedTime differs from this one.
                     lastDevice = _api.GetLastPairedDevice();

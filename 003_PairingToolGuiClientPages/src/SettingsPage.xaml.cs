@@ -1,5 +1,4 @@
 #region The namespaces that are used in this page
-using PairingToolGuiClient.Extensions;
 using PairingToolGuiClient.Properties;
 using PairingToolGuiClient.Utilities;
 using System;
@@ -71,7 +70,7 @@ namespace PairingToolGuiClient.Pages
             {
                 // Any status other than Disable, including values added later, shows the toggle as
                 // on.
-                if (Global.Config.UserInteractionMonitoringSettings.Status == Service.Configuration.Config.UserInteractionMonitoringStastus.Disable)
+                if (Global.Config.UserInteractionMonitoringSettings.Status == Service.Configuration.Config.UserInteractionMonitoringStastus.Disabled)
                 {
                     UserInteractionMonitoringToggleButton.IsChecked = false;
                 }
@@ -227,7 +226,7 @@ namespace PairingToolGuiClient.Pages
                     // state never runs ahead of the service.
                     if (ServiceManagerGrpcApi.EnableUserInteractionMonitoring("30000").success)
                     {
-                        Global.Config.UserInteractionMonitoringSettings.Status = Service.Configuration.Config.UserInteractionMonitoringStastus.Enable;
+                        Global.Config.UserInteractionMonitoringSettings.Status = Service.Configuration.Config.UserInteractionMonitoringStastus.Enabled;
                         Logger.Log.Info("User interaction monitoring enabled.");
                     }
                     else
@@ -247,7 +246,7 @@ namespace PairingToolGuiClient.Pages
                     // service on failure.
                     if (ServiceManagerGrpcApi.DisableUserInteractionMonitoring().success)
                     {
-                        Global.Config.UserInteractionMonitoringSettings.Status = Service.Configuration.Config.UserInteractionMonitoringStastus.Disable;
+                        Global.Config.UserInteractionMonitoringSettings.Status = Service.Configuration.Config.UserInteractionMonitoringStastus.Disabled;
                         Logger.Log.Info("User interaction monitoring disabled.");
                     }
                     else

@@ -50,11 +50,11 @@ namespace Service.SecurityKeys
 
             if (ServiceManager.GlobalConfig.PairedDevice != null)
             {
-                _api = new Api(ServiceManager.GlobalConfig.TorvavoServerAddress, ServiceManager.GlobalConfig.BaseUrlAddress, ServiceManager.GlobalConfig.ServerType, ServiceManager.GlobalConfig.Token, Utils.GetProxy(), true, ServiceManager.GlobalConfig.PairedDevice.DeviceID, useSocket: true);
+                _api = new Api(ServiceManager.GlobalConfig.IdmpServerAddress, ServiceManager.GlobalConfig.BaseUrlAddress, ServiceManager.GlobalConfig.ServerType, ServiceManager.GlobalConfig.Token, Utils.GetProxy(), true, ServiceManager.GlobalConfig.PairedDevice.DeviceID, useSocket: true);
             }
             else
             {
-                _api = new Api(ServiceManager.GlobalConfig.TorvavoServerAddress, ServiceManager.GlobalConfig.BaseUrlAddress, ServiceManager.GlobalConfig.ServerType, ServiceManager.GlobalConfig.Token, Utils.GetProxy(), true, useSocket: true);
+                _api = new Api(ServiceManager.GlobalConfig.IdmpServerAddress, ServiceManager.GlobalConfig.BaseUrlAddress, ServiceManager.GlobalConfig.ServerType, ServiceManager.GlobalConfig.Token, Utils.GetProxy(), true, useSocket: true);
             }
             try
             {
@@ -84,11 +84,11 @@ namespace Service.SecurityKeys
         {
             if (ServiceManager.GlobalConfig.PairedDevice != null)
             {
-                _api = new Api(ServiceManager.GlobalConfig.TorvavoServerAddress, ServiceManager.GlobalConfig.BaseUrlAddress, ServiceManager.GlobalConfig.ServerType, ServiceManager.GlobalConfig.Token, Utils.GetProxy(), true, ServiceManager.GlobalConfig.PairedDevice.DeviceID, useSocket: true);
+                _api = new Api(ServiceManager.GlobalConfig.IdmpServerAddress, ServiceManager.GlobalConfig.BaseUrlAddress, ServiceManager.GlobalConfig.ServerType, ServiceManager.GlobalConfig.Token, Utils.GetProxy(), true, ServiceManager.GlobalConfig.PairedDevice.DeviceID, useSocket: true);
             }
             else
             {
-                _api = new Api(ServiceManager.GlobalConfig.TorvavoServerAddress, ServiceManager.GlobalConfig.BaseUrlAddress, ServiceManager.GlobalConfig.ServerType, ServiceManager.GlobalConfig.Token, Utils.GetProxy(), true, useSocket:true);
+                _api = new Api(ServiceManager.GlobalConfig.IdmpServerAddress, ServiceManager.GlobalConfig.BaseUrlAddress, ServiceManager.GlobalConfig.ServerType, ServiceManager.GlobalConfig.Token, Utils.GetProxy(), true, useSocket:true);
             }
 
             // The handlers are attached to the new Api instance so delivery and response events

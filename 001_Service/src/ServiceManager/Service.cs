@@ -10,7 +10,6 @@ using System.Management;
 using System.Threading;
 using ServerApi;
 using Service;
-using TagReaderGRPC;
 using System.Threading.Tasks;
 
 namespace Service.ServiceManager
