@@ -83,7 +83,7 @@ namespace PairingToolGuiClient.Pages
                         PairBtn.IsEnabled = true;
                         ObrUserInfoLable.Visibility = Visibility.Hidden;
                     });
-                    // In ObrReady, any driver status other than DriverPluggedOut shows the page as
+                    // In ObrReady, any driver status other than Enabled shows the page as
                     // disabled, with both buttons inactive.
                     if (Global.Config.DriverStatus != Config.DriverStatusType.Enabled)
                     {
