@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using DaldaBexVirtualHidAPI;
 using GrpcClients;
 using PeterO.Cbor;
@@ -41,15 +42,12 @@ namespace Tests
         }
 
         [Fact]
-        public void RelaysCtapBetweenThePlatformAndThePairedPhone()
+        public async Task RelaysCtapBetweenThePlatformAndThePairedPhone()
         {
-            File.WriteAllText(Config.GetConfigFileLocation(), "<?xml version=\"1.0\"?><Config><BaseUrlAddress>" + _server.Url
-                + "</BaseUrlAddress><DriverStatus>Enabled</DriverStatus></Config>");
-            Engine.Init();
-            ServiceManagerGrpcApi.Init();
+            ServiceTests.Init(_server.Url);
             Config config = Engine.GlobalConfig;
             var api = new Api(config.IdmpServerAddress, config.BaseUrlAddress, config.ServerType, config.Token, null, false);
-            new HttpClient().GetAsync(api.GetNewQrCode()).Result.EnsureSuccessStatusCode();
+            (await new HttpClient().GetAsync(api.GetNewQrCode())).EnsureSuccessStatusCode();
             ServerApi.Device phone = api.GetLastPairedDevice().Value;
             ServiceManagerGrpcApi.UpdateDeviceInfo(new GrpcDevice { DeviceID = phone.Id, Model = phone.Model, Name = phone.Name, PairedAt = "" });
             _mainLoop.Start();

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using GrpcClients;
 using Microsoft.Win32;
@@ -40,9 +37,17 @@ namespace Tests
             Registry.LocalMachine.CreateSubKey(ReaderKey).DeleteValue("ReaderStatus", false);
         }
 
-        private void Init(string baseUrl = null)
+        private void Init()
         {
-            File.WriteAllText(Config.GetConfigFileLocation(), "<?xml version=\"1.0\"?><Config><BaseUrlAddress>" + (baseUrl ?? _server.Url)
+            Init(_server.Url);
+        }
+
+        /// <summary>
+        /// Starts the service with a config.xml that only points it at the server, as the README does.
+        /// </summary>
+        internal static void Init(string baseUrl)
+        {
+            File.WriteAllText(Config.GetConfigFileLocation(), "<?xml version=\"1.0\"?><Config><BaseUrlAddress>" + baseUrl
                 + "</BaseUrlAddress><DriverStatus>Enabled</DriverStatus></Config>");
             Engine.Init();
             ServiceManagerGrpcApi.Init();
