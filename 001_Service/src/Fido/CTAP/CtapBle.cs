@@ -1,5 +1,5 @@
 using System;
-using System.Text;
+using Service.Utilities;
 
 namespace Fido.CTAP
 {
@@ -18,7 +18,7 @@ namespace Fido.CTAP
 
         public CtapBle(string frame)
         {
-            byte[] bytes = Hex.Decode(frame);
+            byte[] bytes = Utils.StringToByteArray(frame);
             _command = bytes[0];
             _data = new byte[(bytes[1] << 8) | bytes[2]];
             Array.Copy(bytes, 3, _data, 0, _data.Length);
@@ -40,7 +40,7 @@ namespace Fido.CTAP
         /// </summary>
         public override string ToString()
         {
-            return Hex.Encode(new[] { _command, (byte)(_data.Length >> 8), (byte)_data.Length }) + Hex.Encode(_data);
+            return Utils.ByteArrayToString(new[] { _command, (byte)(_data.Length >> 8), (byte)_data.Length }) + Utils.ByteArrayToString(_data);
         }
 
         internal static byte FromHidCommand(byte command)
@@ -71,29 +71,6 @@ namespace Fido.CTAP
                 default:
                     throw new NotSupportedException($"BLE command 0x{command:x2} has no CTAPHID counterpart.");
             }
-        }
-    }
-
-    internal static class Hex
-    {
-        public static string Encode(byte[] bytes)
-        {
-            StringBuilder hex = new StringBuilder(bytes.Length * 2);
-            foreach (byte b in bytes)
-            {
-                hex.Append(b.ToString("x2"));
-            }
-            return hex.ToString();
-        }
-
-        public static byte[] Decode(string hex)
-        {
-            byte[] bytes = new byte[hex.Length / 2];
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-            }
-            return bytes;
         }
     }
 }

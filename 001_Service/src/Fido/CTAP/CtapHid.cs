@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Service.Utilities;
 
 namespace Fido.CTAP
 {
@@ -90,7 +91,7 @@ namespace Fido.CTAP
         /// </summary>
         public override string ToString()
         {
-            return Hex.Encode(ChannelId) + Hex.Encode(new[] { Command, (byte)(Payload.Length >> 8), (byte)Payload.Length }) + Hex.Encode(Payload);
+            return Utils.ByteArrayToString(ChannelId) + Utils.ByteArrayToString(new[] { Command, (byte)(Payload.Length >> 8), (byte)Payload.Length }) + Utils.ByteArrayToString(Payload);
         }
     }
 }
