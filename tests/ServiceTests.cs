@@ -68,8 +68,10 @@ namespace Tests
             Assert.False(string.IsNullOrEmpty(saved.Token));
             Assert.Equal(Config.UserInteractionMonitoringStastus.Disabled, saved.UserInteractionMonitoringSettings.Status);
             Assert.True(Engine.Driver.IsEnable());
-            Start();
+            // An earlier test's file would let Stop run before the main loop has started.
             string evidence = AppDomain.CurrentDomain.BaseDirectory + "/ServiceRunningEvidence.tmp";
+            File.Delete(evidence);
+            Start();
             for (int i = 0; i < 40 && !File.Exists(evidence); i++)
             {
                 Thread.Sleep(100);
