@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using Grpc.Core;
 using GrpcClients;
 using Microsoft.Win32;
 using ServerApi;
@@ -115,6 +116,10 @@ namespace Tests
             Assert.Equal(_server.Url, config.BaseUrl);
             Assert.Equal(ServiceManagerConfig.DriverStatusType.Enabled, config.DriverStatus);
             Assert.Null(config.PairedDevice);
+
+            // A caller without the key that the service wrote at its start is refused.
+            var stranger = new ServiceManagerGRPC.ServiceManager.ServiceManagerClient(new Channel("127.0.0.1:8338", ChannelCredentials.Insecure));
+            Assert.Equal(StatusCode.Unauthenticated, Assert.Throws<RpcException>(() => stranger.GetConfig(new ServiceManagerGRPC.EmptyRequest())).StatusCode);
         }
 
         [Fact]

@@ -1,6 +1,9 @@
 using ServiceManagerGRPC;
 using System;
+using System.Configuration;
+using System.IO;
 using Grpc.Core;
+using Grpc.Core.Interceptors;
 
 namespace GrpcClients
 {
@@ -24,6 +27,13 @@ namespace GrpcClients
         // GRPC parameters
         private const string GRPC_SERVER_ADDRESS = "127.0.0.1";
         /// <summary>
+        /// The service takes a call only with the key that it writes to this file in its folder at
+        /// each start. The library reads it from its own folder, or from the folder that the
+        /// appSetting ServiceFolder names (relative to its own).
+        /// </summary>
+        public const string CALLER_KEY_FILE = "ServiceManager.key";
+        public const string CALLER_KEY_HEADER = "caller-key";
+        /// <summary>
         /// The static initializer already builds a client, so every call works before Init is run;
         /// Init only swaps in a new channel.
         /// </summary>
@@ -37,8 +47,13 @@ namespace GrpcClients
         //singleton
         private ServiceManagerGrpcApi()
         {
-            // Fixed to port 8338 on the loopback address with insecure credentials.
-            _rpcClient = new ServiceManager.ServiceManagerClient(new Channel(GRPC_SERVER_ADDRESS + ":8338", ChannelCredentials.Insecure));
+            // Fixed to port 8338 on the loopback address with insecure credentials. The key is read
+            // at each call, so calls go on working after the service restarts.
+            _rpcClient = new ServiceManager.ServiceManagerClient(new Channel(GRPC_SERVER_ADDRESS + ":8338", ChannelCredentials.Insecure).Intercept(metadata =>
+            {
+                metadata.Add(CALLER_KEY_HEADER, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["ServiceFolder"] ?? "", CALLER_KEY_FILE)));
+                return metadata;
+            }));
         }
 
         // Config all ServiceManagerConfig.Config member variables
