@@ -175,8 +175,9 @@ namespace Service.ServiceManager
             // ==============================================================
             try {
                 // Watches every change under HKLM\Software, so the handler may run often. Each
-                // event re-checks the reader and may suspend or resume the device.
-                _cardReaderStatusRegistryWatcher = new ManagementEventWatcher("SELECT * FROM RegistryTreeChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND RootPath='Software'");
+                // event re-checks the reader and may suspend or resume the device. The registry
+                // event classes live in the root\default namespace.
+                _cardReaderStatusRegistryWatcher = new ManagementEventWatcher("root\\default", "SELECT * FROM RegistryTreeChangeEvent WHERE Hive='HKEY_LOCAL_MACHINE' AND RootPath='Software'");
                 _cardReaderStatusRegistryWatcher.EventArrived += OnCardReaderStatusRegistryChangeEvent;
                 _cardReaderStatusRegistryWatcher.Start();
             }

@@ -143,7 +143,7 @@ namespace Service.Utilities
         public static bool IsConnectedToInternet()
         {
             var config = Config.Load();
-            Config.ProxyConfig proxyConfig = config.Proxy;
+            Config.ProxyConfig proxyConfig = config?.Proxy;
             IWebProxy proxy = null;
             if (proxyConfig != null)
             {
