@@ -197,14 +197,16 @@ namespace Service
             try
             {
                 // Only suspend and resume reach the engine, as the numeric PowerBroadcastStatus
-                // value. Engine exceptions are swallowed so the base result is still returned.
+                // value. Engine exceptions are logged and swallowed so the base result is still
+                // returned.
                 if (powerStatus == PowerBroadcastStatus.Suspend || powerStatus == PowerBroadcastStatus.ResumeSuspend)
                 {
                     Service.ServiceManager.Service.OnPowerEvent((int)powerStatus);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.Error("Failed to handle the power event. Error: " + e.Message);
             }
             return base.OnPowerEvent(powerStatus);
         }

@@ -169,15 +169,17 @@ namespace Service.Configuration
         public void Save()
         {
             XmlSerializer serializer = new XmlSerializer(GetType());
-            TextWriter writer = new StreamWriter(GetConfigFileLocation());
-            serializer.Serialize(writer, this);
-            writer.Close();
-            writer.Dispose();
+            using (TextWriter writer = new StreamWriter(GetConfigFileLocation()))
+            {
+                serializer.Serialize(writer, this);
+                writer.Close();
+                writer.Dispose();
+            }
         }
 
         /// <summary>
-        /// Compares only the token, the AppID, and references of the paired device and OBR. Other
-        /// settings such as the driver status do not affect equality.
+        /// Compares only the token, the AppID, the server public key, and references of the paired
+        /// device and OBR. Other settings such as the driver status do not affect equality.
         /// </summary>
         public override bool Equals(Object obj)
         {
@@ -193,14 +195,14 @@ namespace Service.Configuration
             }
 
             return (this.Token == oc.Token
+                && this.ServerPublicKey == oc.ServerPublicKey
                 && this.PairedDevice == oc.PairedDevice
                 && this.OBR == oc.OBR
                 && this.AppID == oc.AppID);
         }
 
         /// <summary>
-        /// Includes ServerPublicKey, which Equals does not compare. Configurations that are equal
-        /// can therefore have different hash codes.
+        /// Hashes the fields that Equals compares.
         /// </summary>
         public override int GetHashCode()
         {

@@ -489,9 +489,9 @@ namespace Service.SecurityKeys
                     string channelIdString = BitConverter.ToString(request.ChannelId).Replace("-", "");
                     _api.SocketIO.Send(new SocketRequest() {
                         RequestID = ++_requestID, 
-                        DeviceID = ServiceManager.GlobalConfig.PairedDevice.DeviceID,
+                        DeviceID = Utils.IsObrActive() ? null : ServiceManager.GlobalConfig.PairedDevice.DeviceID,
                         Message = CANCEL_REQUEST, 
-                        OBRToken = null, 
+                        OBRToken = Utils.IsObrActive() ? ServiceManager.GlobalConfig.OBR.AccessToken : null, 
                         ProximityID = null, 
                         ChannelID = channelIdString}, 
                         waitForResponse:false);

@@ -40,7 +40,6 @@ namespace Service.ServiceManager
         private static SmartphoneFidoSecurityKey _smartphoneSecurityKey;    // handles CTAP responses 
         private static bool _running = false;    // secures main loop
         private static readonly object _readerStatusCheckingLock = new object();
-        private static readonly object _driverDisabingLock = new object();
         private static readonly object _driverEnablingLock = new object();
         private static readonly object _powerEventHandlingLock = new object();
         private static readonly object _driverIOLock = new object();
@@ -429,7 +428,8 @@ namespace Service.ServiceManager
 
         public static void DisableDriver()
         {
-            lock (_driverDisabingLock)
+            // Shares the enabling lock, so an enable and a disable or suspend never interleave.
+            lock (_driverEnablingLock)
             {
                 // Both branches persist Disabled and block reconnects. Disable is only called when
                 // the device reports it is enabled.
@@ -451,32 +451,37 @@ namespace Service.ServiceManager
 
         /// <summary>
         /// Remembers the earlier mode as a suspended status, so the reader watcher can restore it.
-        /// This method takes no lock. On failure only the in-memory status is rolled back, and the
-        /// reconnect flag stays cleared.
+        /// This method takes the enabling lock. On failure the in-memory status and the reconnect
+        /// flag are rolled back.
         /// </summary>
         public static void SuspendDriver()
         {
-            _driverReconnectingAllowed = false;
-            Config.DriverStatusType? oldStatus = GlobalConfig.DriverStatus;
-            try
+            lock (_driverEnablingLock)
             {
-                // Every status other than Enabled, including Disabled or null, maps to
-                // SuspendedInDisableMode.
-                if (GlobalConfig.DriverStatus == Config.DriverStatusType.Enabled)
+                bool oldReconnectingAllowed = _driverReconnectingAllowed;
+                _driverReconnectingAllowed = false;
+                Config.DriverStatusType? oldStatus = GlobalConfig.DriverStatus;
+                try
                 {
-                    GlobalConfig.DriverStatus = Config.DriverStatusType.SuspendedInEnableMode;
+                    // Every status other than Enabled, including Disabled or null, maps to
+                    // SuspendedInDisableMode.
+                    if (GlobalConfig.DriverStatus == Config.DriverStatusType.Enabled)
+                    {
+                        GlobalConfig.DriverStatus = Config.DriverStatusType.SuspendedInEnableMode;
+                    }
+                    else
+                    {
+                        GlobalConfig.DriverStatus = Config.DriverStatusType.SuspendedInDisableMode;
+                    }
+                    _driver.Disable();
+                    GlobalConfig.Save();
                 }
-                else
+                catch(Exception e)
                 {
-                    GlobalConfig.DriverStatus = Config.DriverStatusType.SuspendedInDisableMode;
+                    Logger.Log.Error(String.Format("Failed to suspend the driver. Error: {0}", e.Message));
+                    GlobalConfig.DriverStatus= oldStatus;
+                    _driverReconnectingAllowed = oldReconnectingAllowed;
                 }
-                _driver.Disable();
-                GlobalConfig.Save();
-            }
-            catch(Exception e)
-            {
-                Logger.Log.Error(String.Format("Failed to suspend the driver. Error: {0}", e.Message));
-                GlobalConfig.DriverStatus= oldStatus;
             }
         }
 
@@ -721,11 +726,11 @@ namespace Service.ServiceManager
                     {
                         try
                         {
+                            // The token source is created before the monitor starts, so a Stop or
+                            // unlock from here on cancels the wait.
+                            _userInteractionMonitoringCancellationTokenSource = new CancellationTokenSource();
                             Logger.Log.Info("Starting the user interaction monitoring process...");
                             UserInteractionMonitoring.StartUserIneractionMonitoringProcess();
-                            // The token source is created after the monitor starts, so a Stop or
-                            // unlock in between cancels nothing.
-                            _userInteractionMonitoringCancellationTokenSource = new CancellationTokenSource();
                             Logger.Log.Info("Waiting for user interaction...");
                             UserInteractionMonitoring.WaitForUserInteraction(1000, _userInteractionMonitoringCancellationTokenSource);
                             Logger.Log.Info("Setting driver enable flag...");

@@ -144,35 +144,39 @@ namespace Service.Utilities
         {
             NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "DaldaBexUserIneractionMonitoringPipe", PipeDirection.InOut);
 
-            pipeClient.Connect();
-
-            while (true)
+            // Disposed on every way out, a failed reading included.
+            using (pipeClient)
             {
-                uint? userIdleTicks = GetUserIdleTicks(pipeClient, cancellationTokenSource);
-                if (userIdleTicks == null)
+                pipeClient.Connect();
+
+                while (true)
                 {
-                    pipeClient?.Close();
-                    pipeClient?.Dispose();
-                    throw new Exception("Received null value from user interaction monitoring process!");
+                    uint? userIdleTicks = GetUserIdleTicks(pipeClient, cancellationTokenSource);
+                    if (userIdleTicks == null)
+                    {
+                        pipeClient?.Close();
+                        pipeClient?.Dispose();
+                        throw new Exception("Received null value from user interaction monitoring process!");
+                    }
+
+                    // Comparing uint with int widens both to long, so a negative limit never matches.
+                    if (userIdleTicks < maxAllowedIdleTime)
+                    {
+                        Log.Info($"User interaction found. Idle time: {userIdleTicks} milliseconds");
+                        break;
+                    }
+                    else if (cancellationTokenSource.IsCancellationRequested)
+                    {
+                        pipeClient?.Close();
+                        pipeClient?.Dispose();
+                        return;
+                    }
+                    Thread.Sleep(200);
                 }
 
-                // Comparing uint with int widens both to long, so a negative limit never matches.
-                if (userIdleTicks < maxAllowedIdleTime)
-                {
-                    Log.Info($"User interaction found. Idle time: {userIdleTicks} milliseconds");
-                    break;
-                }
-                else if (cancellationTokenSource.IsCancellationRequested)
-                {
-                    pipeClient?.Close();
-                    pipeClient?.Dispose();
-                    return;
-                }
-                Thread.Sleep(200);
+                pipeClient?.Close();
+                pipeClient?.Dispose();
             }
-
-            pipeClient?.Close();
-            pipeClient?.Dispose();
         }
 
         public static void StartUserIneractionMonitoringProcess()
@@ -212,7 +216,7 @@ namespace Service.Utilities
             // token to impersonation one.
             IntPtr dupToken;
             // CreateProcessAsUser needs a primary token, hence token type 1. If duplication fails,
-            // the method returns without starting the helper and without throwing.
+            // the helper is not started and the method throws.
             if (!DuplicateTokenEx(
                 tokenHandle,
                 TOKEN_ALL_ACCESS,
@@ -221,14 +225,16 @@ namespace Service.Utilities
                 1, //TokenPrimary = 1,
                 out dupToken))
             {
+                int lastError = Marshal.GetLastWin32Error();
                 CloseHandle(tokenHandle);
-                return;
+                throw new Exception("DuplicateTokenEx failed with error code: " + lastError.ToString());
             }
 
             // Release handle of primary token handle after impersonation.
             CloseHandle(tokenHandle);
 
             STARTUPINFO si = new STARTUPINFO();
+            si.cb = (uint)Marshal.SizeOf(typeof(STARTUPINFO));
             PROCESS_INFORMATION pi;
             // Dummy argument to avoid "unrecognized option" message that occurs when no arguments is sent
             string args =  " ";
@@ -251,21 +257,32 @@ namespace Service.Utilities
                 throw new Exception("CreateProcessAsUser failed with error code: " + Marshal.GetLastWin32Error().ToString());
             }
 
-            // The token handle is no longer needed once the process has been created.
+            // The token handle is no longer needed once the process has been created, nor are the
+            // handles of the new process and its thread.
             CloseHandle(dupToken);
+            CloseHandle(pi.hProcess);
+            CloseHandle(pi.hThread);
         }
 
         /// <summary>
         /// Matches by process name without the .exe extension. Kill throws for a process that has
-        /// exited or can't be opened, ending the loop; StartUserIneractionMonitoringProcess ignores
-        /// that.
+        /// exited or can't be opened; that one is skipped and the others are still killed.
         /// </summary>
         public static void StopAllUserIneractionMonitoringProcesses()
         {
             Process[] processes = Process.GetProcessesByName("DaldaBexUserInteractionMonitoring");
             foreach (var process in processes)
             {
-                process.Kill();
+                using (process)
+                {
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
             }
         }
     }

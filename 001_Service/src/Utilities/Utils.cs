@@ -160,13 +160,15 @@ namespace Service.Utilities
             {
                 if (proxyConfig == null)
                 {
-                    Ping myPing = new Ping();
-                    String host = "8.8.8.8";
-                    byte[] buffer = new byte[32];
-                    int timeout = 3500;
-                    PingOptions pingOptions = new PingOptions();
-                    PingReply reply = myPing.Send(host, timeout, buffer, pingOptions);
-                    return (reply.Status == IPStatus.Success);
+                    using (Ping myPing = new Ping())
+                    {
+                        String host = "8.8.8.8";
+                        byte[] buffer = new byte[32];
+                        int timeout = 3500;
+                        PingOptions pingOptions = new PingOptions();
+                        PingReply reply = myPing.Send(host, timeout, buffer, pingOptions);
+                        return (reply.Status == IPStatus.Success);
+                    }
                 }
                 else
                 {
