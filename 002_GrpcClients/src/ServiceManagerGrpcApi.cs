@@ -43,13 +43,15 @@ namespace GrpcClients
         /// callers.
         /// </summary>
         private static ServiceManager.ServiceManagerClient _rpcClient;
+        private static Channel _channel;
 
         //singleton
         private ServiceManagerGrpcApi()
         {
             // Fixed to port 8338 on the loopback address with insecure credentials. The key is read
             // at each call, so calls go on working after the service restarts.
-            _rpcClient = new ServiceManager.ServiceManagerClient(new Channel(GRPC_SERVER_ADDRESS + ":8338", ChannelCredentials.Insecure).Intercept(metadata =>
+            _channel = new Channel(GRPC_SERVER_ADDRESS + ":8338", ChannelCredentials.Insecure);
+            _rpcClient = new ServiceManager.ServiceManagerClient(_channel.Intercept(metadata =>
             {
                 metadata.Add(CALLER_KEY_HEADER, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["ServiceFolder"] ?? "", CALLER_KEY_FILE)));
                 return metadata;
@@ -92,8 +94,10 @@ namespace GrpcClients
 
         public static void Init()
         {
-            // Builds a new channel and client; the previous channel is not shut down here.
+            // Builds a new channel and client, and shuts the previous channel down.
+            Channel previousChannel = _channel;
             s_instance = new ServiceManagerGrpcApi();
+            previousChannel.ShutdownAsync();
         }
 
         public static ServiceManagerConfig GetConfig()
