@@ -18,9 +18,6 @@ namespace PairingToolGuiClient.Pages
     {
         public About()
         {
-            // These static events keep the page reachable. They are removed only in the finalizer.
-            Global.ApplicationStatusChangedEventHandler += OnApplicationStatusChanged;
-            Global.UpdateCheckingStatusEventHandler += OnUpdateCheckingStatusChanged;
             InitializeComponent();
 
             string appVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
@@ -49,6 +46,10 @@ namespace PairingToolGuiClient.Pages
 
         private void PageLoaded(object sender, RoutedEventArgs e)
         {
+            // These static events keep the page reachable, so they are joined only while it is
+            // shown.
+            Global.ApplicationStatusChangedEventHandler += OnApplicationStatusChanged;
+            Global.UpdateCheckingStatusEventHandler += OnUpdateCheckingStatusChanged;
             if (Global.Config == null)
             {
                 MessageBox.Show("Configs are not loaded yet. Please make sure DaldaBex Pairing Tool service is running and try again.", "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -148,6 +149,12 @@ namespace PairingToolGuiClient.Pages
         public void BackBtnClick(object sender, RoutedEventArgs e)
         {
             MainWindow.GoBack();
+        }
+
+        private void PageUnloaded(object sender, RoutedEventArgs e)
+        {
+            Global.ApplicationStatusChangedEventHandler -= OnApplicationStatusChanged;
+            Global.UpdateCheckingStatusEventHandler -= OnUpdateCheckingStatusChanged;
         }
 
         ~About()

@@ -21,7 +21,7 @@ namespace PairingToolGuiClient.Pages
             // Draw tick image
             BitmapImage TickIcon = new BitmapImage();
             TickIcon.BeginInit();
-            TickIcon.UriSource = new Uri("pack://application:,,/Resources/Tick.png");
+            TickIcon.UriSource = new Uri("pack://application:,,,/Resources/Tick.png");
             // Setting both decode sizes fixes the decoded bitmap at 500 by 500, whatever the
             // source size.
             TickIcon.DecodePixelWidth = 500;

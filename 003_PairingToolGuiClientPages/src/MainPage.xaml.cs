@@ -17,8 +17,6 @@ namespace PairingToolGuiClient.Pages
     {
         public MainPage()
         {
-            Global.PairedDeviceChangedEventHandler += OnPairedDeviceChanged;
-            Global.ApplicationStatusChangedEventHandler += OnApplicationStatusChanged;
             InitializeComponent();
 
         }
@@ -190,9 +188,10 @@ namespace PairingToolGuiClient.Pages
         }
 
         /// <summary>
-        /// Static, so one mutex serialises toggle clicks across all MainPage instances.
+        /// Static, so one semaphore serialises toggle clicks across all MainPage instances. Unlike a
+        /// Mutex, it doesn't let the UI thread, which already holds it, in a second time.
         /// </summary>
-        private static readonly Mutex mutex = new Mutex();
+        private static readonly SemaphoreSlim mutex = new SemaphoreSlim(1, 1);
 
         private void SettingsBtnClick(object sender, RoutedEventArgs args)
         {
@@ -225,7 +224,7 @@ namespace PairingToolGuiClient.Pages
             // status update sets the text.
             if (Global.Status == ApplicationStatus.Active)
             {
-                if (string.IsNullOrEmpty(Global.Config.PairedDevice.Model))
+                if (string.IsNullOrEmpty(Global.Config.PairedDevice?.Model))
                 {
                     SetStatusText(Properties.Resources.NoSmartphoneStatus, "#FFCCCCCC");
                 }
@@ -317,13 +316,24 @@ namespace PairingToolGuiClient.Pages
         }
 
         /// <summary>
-        /// On load the toggle is set first, then the status text, the same pair of calls made on
-        /// every status change but in the opposite order.
+        /// On load the page joins the static Global events, then the toggle is set, then the status
+        /// text, the same pair of calls made on every status change but in the opposite order.
         /// </summary>
         private void PageLoaded(object sender, RoutedEventArgs e)
         {
+            Global.PairedDeviceChangedEventHandler += OnPairedDeviceChanged;
+            Global.ApplicationStatusChangedEventHandler += OnApplicationStatusChanged;
             UpdateToggleButton();
             UpdateApplicationStatusText();
+        }
+
+        /// <summary>
+        /// Leaves the static Global events while the page isn't shown, so they don't keep it alive.
+        /// </summary>
+        private void PageUnloaded(object sender, RoutedEventArgs e)
+        {
+            Global.ApplicationStatusChangedEventHandler -= OnApplicationStatusChanged;
+            Global.PairedDeviceChangedEventHandler -= OnPairedDeviceChanged;
         }
 
         private void UpdateToggleButton()
@@ -339,6 +349,7 @@ namespace PairingToolGuiClient.Pages
                     {
                         ToggleButton.Visibility = Visibility.Hidden;
                         ToggleButton.IsChecked = false;
+                        ToggleTxtLine2.Visibility = Visibility.Visible;
                         ToggleTxtLine1.Text = "Unplug the card reader or stop/uninstall Accesskey";
                         ToggleTxtLine2.Text = "to activate Pairing Tool";
                     });
@@ -425,7 +436,7 @@ namespace PairingToolGuiClient.Pages
         {
             // The static mutex is shared by every MainPage instance, so only one toggle sequence
             // runs at a time.
-            mutex.WaitOne();
+            await mutex.WaitAsync();
             try
             {
                 ToggleButton.IsEnabled = false;
@@ -476,10 +487,14 @@ namespace PairingToolGuiClient.Pages
                 Log.Error(string.Format("Error while toggling driver state: {0}", ex));
                 MessageBox.Show("Failed to change the application status!\nPlease make sure DaldaBex Pairing Tool service is running.\n" +
                     "Error: " + ex.Message, "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Stop);
+                // The switch is usable again, and the status follows the service again.
+                ToggleButtonLoadingGif.Visibility = Visibility.Hidden;
+                ToggleButton.IsEnabled = true;
+                await Task.Run(() => Global.Init(false));
             }
             finally
             {
-                mutex.ReleaseMutex();
+                mutex.Release();
             }
         }
 
@@ -524,8 +539,7 @@ namespace PairingToolGuiClient.Pages
         }
 
         /// <summary>
-        /// The finalizer unsubscribes this page from the static Global events it joined in the
-        /// constructor.
+        /// The finalizer unsubscribes this page from the static Global events it joined on load.
         /// </summary>
         ~MainPage()
         {

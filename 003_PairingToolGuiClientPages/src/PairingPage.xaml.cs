@@ -81,7 +81,7 @@ namespace PairingToolGuiClient.Pages
         {
             BitmapImage img = new BitmapImage();
             img.BeginInit();
-            img.UriSource = new Uri("pack://application:,,/Resources/Error.png");
+            img.UriSource = new Uri("pack://application:,,,/Resources/Error.png");
             img.DecodePixelWidth = 500;
             img.DecodePixelHeight = 500;
             img.EndInit();
@@ -89,7 +89,7 @@ namespace PairingToolGuiClient.Pages
 
             img = new BitmapImage();
             img.BeginInit();
-            img.UriSource = new Uri("pack://application:,,/Resources/Reload.png");
+            img.UriSource = new Uri("pack://application:,,,/Resources/Reload.png");
             img.DecodePixelWidth = 500;
             img.DecodePixelHeight = 500;
             img.EndInit();
@@ -228,30 +228,34 @@ namespace PairingToolGuiClient.Pages
         {
             try
             {
-                var qrGenerator = new QRCodeGenerator();
-                // A null link gives a null image and no error message.
-                if (qrLink == null)
-                    return null;
-                // ECC level Q lets the code still scan when part of it is damaged. GetGraphic(20)
-                // draws each module 20 pixels wide.
-                var qrCodeData = new QRCode(qrGenerator.CreateQrCode(qrLink, QRCodeGenerator.ECCLevel.Q)).GetGraphic(20);
-                using (MemoryStream memory = new MemoryStream())
+                using (var qrGenerator = new QRCodeGenerator())
                 {
-                    qrCodeData.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
-                    // Save leaves the stream at its end, so it is rewound before the decoder reads
-                    // it.
-                    memory.Position = 0;
-                    BitmapImage bitmapimage = new BitmapImage();
-                    bitmapimage.BeginInit();
-                    bitmapimage.StreamSource = memory;
-                    // OnLoad decodes the whole stream during EndInit, so the image stays valid
-                    // after the using block disposes the stream.
-                    bitmapimage.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmapimage.EndInit();
-                    // The image is built on a background thread. Freezing it lets the UI thread
-                    // use it in ShowQR.
-                    bitmapimage.Freeze();
-                    return bitmapimage;
+                    // A null link gives a null image and no error message.
+                    if (qrLink == null)
+                        return null;
+                    // ECC level Q lets the code still scan when part of it is damaged. GetGraphic(20)
+                    // draws each module 20 pixels wide. The code, its data and the bitmap are
+                    // disposed once the PNG has been decoded.
+                    using (var qrCode = new QRCode(qrGenerator.CreateQrCode(qrLink, QRCodeGenerator.ECCLevel.Q)))
+                    using (var qrCodeData = qrCode.GetGraphic(20))
+                    using (MemoryStream memory = new MemoryStream())
+                    {
+                        qrCodeData.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
+                        // Save leaves the stream at its end, so it is rewound before the decoder reads
+                        // it.
+                        memory.Position = 0;
+                        BitmapImage bitmapimage = new BitmapImage();
+                        bitmapimage.BeginInit();
+                        bitmapimage.StreamSource = memory;
+                        // OnLoad decodes the whole stream during EndInit, so the image stays valid
+                        // after the using block disposes the stream.
+                        bitmapimage.CacheOption = BitmapCacheOption.OnLoad;
+                        bitmapimage.EndInit();
+                        // The image is built on a background thread. Freezing it lets the UI thread
+                        // use it in ShowQR.
+                        bitmapimage.Freeze();
+                        return bitmapimage;
+                    }
                 }
             }
             catch (Exception e)

@@ -34,9 +34,6 @@ namespace PairingToolGuiClient.Pages
         /// </summary>
         public SettingsPage()
         {
-            // Subscribed before InitializeComponent and never removed, so each constructed page
-            // stays referenced by Global until the process exits.
-            Global.ApplicationStatusChangedEventHandler += OnApplicationStatusChanged;
             //initializeing the page
             InitializeComponent();
         }
@@ -55,6 +52,8 @@ namespace PairingToolGuiClient.Pages
         /// </summary>
         private void PageLoaded(object sender, RoutedEventArgs e)
         {
+            // Joined only while the page is shown, so Global doesn't keep every page built.
+            Global.ApplicationStatusChangedEventHandler += OnApplicationStatusChanged;
             // Without a config there is nothing to show, so the user is told the service may be
             // down and sent back before any config field is read.
             if (Global.Config == null)
@@ -189,6 +188,11 @@ namespace PairingToolGuiClient.Pages
             MainWindow.GoBack();
         }
 
+        private void PageUnloaded(object sender, RoutedEventArgs e)
+        {
+            Global.ApplicationStatusChangedEventHandler -= OnApplicationStatusChanged;
+        }
+
         private void BackBtnMouseEnter(object sender, RoutedEventArgs e)
         {
             BackBtn.Foreground = (Brush)new BrushConverter().ConvertFromString(Properties.Resources.DaldaBexNormalRedColor);
@@ -231,8 +235,8 @@ namespace PairingToolGuiClient.Pages
                     }
                     else
                     {
-                        // The toggle stays in the requested position after a failure, so until the
-                        // page reloads it can disagree with the config.
+                        // The toggle goes back to the state the service and the config still have.
+                        UserInteractionMonitoringToggleButton.IsChecked = false;
                         MessageBox.Show("Failed to enable user interaction monitoring.\nTry again in a few seconds.", "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Error);
                         Logger.Log.Error("gRPC failed. Restarting the service.");
 
@@ -251,6 +255,7 @@ namespace PairingToolGuiClient.Pages
                     }
                     else
                     {
+                        UserInteractionMonitoringToggleButton.IsChecked = true;
                         MessageBox.Show("Failed to disable user interaction monitoring.\nTry again in a few seconds.", "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Error);
                         Logger.Log.Error("gRPC failed. Restarting the service.");
 
@@ -262,6 +267,7 @@ namespace PairingToolGuiClient.Pages
             catch (Exception ex)
             {
                 Logger.Log.Error("Failed to change the user interaction monitoring state. Error: " + ex.Message);
+                UserInteractionMonitoringToggleButton.IsChecked = !UserInteractionMonitoringToggleButton.IsChecked;
 
                 MessageBox.Show("Failed to change the user interaction monitoring status.\nMake sure DaldaBex Pairing Tool service is running and try again in a few seconds.", "DaldaBex Pairing Tool", MessageBoxButton.OK, MessageBoxImage.Error);
             }
