@@ -190,7 +190,7 @@ namespace Service.ServiceManager
             try
             {
                 // The gRPC service listens on port 8338. A failure to start it aborts Init.
-                _rpcService = new GrpcService(8338);
+                _rpcService = new GrpcService(Constants.GrpcPort);
                 _rpcService.Start();
             }catch(Exception e)
             {
@@ -670,9 +670,9 @@ namespace Service.ServiceManager
         }
 
         /// <summary>
-        /// Ignored unless the stored status is Enabled. Type 4 is handled as sleep and type 7 as
-        /// resume, as the log messages say. Both run in the background, so the power callback
-        /// returns at once.
+        /// Ignored unless the stored status is Enabled. Suspend is handled as sleep and
+        /// ResumeSuspend as resume. Both run in the background, so the power callback returns at
+        /// once.
         /// </summary>
         public static void OnPowerEvent(int eventType)
         {
@@ -681,7 +681,7 @@ namespace Service.ServiceManager
                 return;
             }
 
-            if (eventType == 4)
+            if (eventType == (int)PowerBroadcastStatus.Suspend)
             {
                 Task.Run(() =>
                     {
@@ -715,7 +715,7 @@ namespace Service.ServiceManager
                     }
                 );
             }
-            else if (eventType == 7)
+            else if (eventType == (int)PowerBroadcastStatus.ResumeSuspend)
             {
                 Task.Run(() =>
                 {
