@@ -61,7 +61,7 @@ namespace GrpcClients
         // Config all ServiceManagerConfig.Config member variables
         private ServiceManagerConfig _GetConfig()
         {
-            ConfigResponse res = (ConfigResponse)_rpcClient.GetConfig(new EmptyRequest());
+            ConfigResponse res = _rpcClient.GetConfig(new EmptyRequest());
 
             // Every numeric field arrives as a string and goes through Int32.Parse or
             // UInt32.Parse, so a null value throws ArgumentNullException and any non-numeric or

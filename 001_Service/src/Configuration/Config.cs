@@ -189,7 +189,7 @@ namespace Service.Configuration
             }
 
             Config oc = obj as Config;
-            if ((Object)oc == null)
+            if (oc == null)
             {
                 return false;
             }

@@ -340,7 +340,7 @@ namespace Service.SecurityKeys
 
             // The payload length is cast to a byte, so it is only correct for payloads of up to
             // 255 bytes.
-            GetInfoResponse = new CtapHid(_channelID, ((byte)CtapHidCmd.CTAPHID_CBOR), (byte)0x00, (byte)getInfoBytes.Length, getInfoBytes);
+            GetInfoResponse = new CtapHid(_channelID, (byte)CtapHidCmd.CTAPHID_CBOR, 0x00, (byte)getInfoBytes.Length, getInfoBytes);
         }
 
         private void OnKeepAliveTimerEvent(object sender, EventArgs args)

@@ -110,10 +110,8 @@ namespace Service.Utilities
         /// </summary>
         public static string ByteArrayToString(byte[] byteArray)
         {
-            byte[] tempArray = new byte[byteArray.Length];
-            Array.Copy(byteArray, tempArray, byteArray.Length);
             StringBuilder strByteArray = new StringBuilder(byteArray.Length * 2);
-            foreach (byte b in tempArray)
+            foreach (byte b in byteArray)
             {
                 strByteArray.AppendFormat("{0:x2}", b);
             }
@@ -182,7 +180,7 @@ namespace Service.Utilities
                     request.Timeout = 10000;
                     // GetResponse throws WebException for error statuses, so reaching here means
                     // success. The response is disposed to release the connection.
-                    using (var response = (HttpWebResponse)request.GetResponse())
+                    using (var response = request.GetResponse())
                     {
                         return true;
                     }

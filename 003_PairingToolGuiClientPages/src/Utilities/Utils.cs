@@ -28,10 +28,10 @@ namespace PairingToolGuiClient.Utilities
                 IdmpServerAddress = serviceConfig.IdmpServerAddress,
                 SkmServerAddress = serviceConfig.SkmServerAddress,
                 ServerType = (ServerApi.ServerType)serviceConfig.ServerType,
-                DriverStatus = (Config.DriverStatusType)(int)serviceConfig.DriverStatus,
+                DriverStatus = (Config.DriverStatusType)serviceConfig.DriverStatus,
                 UserInteractionMonitoringSettings = new Config.UserInteractionMonitoring
                 {
-                    Status = (Config.UserInteractionMonitoringStastus)(int)serviceConfig.UserInteractionMonitoringSettings.Status,
+                    Status = (Config.UserInteractionMonitoringStastus)serviceConfig.UserInteractionMonitoringSettings.Status,
                     MaxAllowedUserIdleTime = serviceConfig.UserInteractionMonitoringSettings.MaxAllowedUserIdleTime
                 }
             };
