@@ -66,7 +66,7 @@ namespace GrpcClients
             // Every numeric field arrives as a string and goes through Int32.Parse or
             // UInt32.Parse, so a null value throws ArgumentNullException and any non-numeric or
             // out-of-range text throws FormatException or OverflowException.
-            ServiceManagerConfig initVar = new ServiceManagerConfig()
+            ServiceManagerConfig config = new ServiceManagerConfig()
             {
                 // Logged in user
                 AppID = res.AppID,
@@ -85,11 +85,11 @@ namespace GrpcClients
 
             // The service sends the literal text "null" for an unset address; in that case the
             // property stays null rather than holding that text.
-            if(res.BaseUrl != "null") { initVar.BaseUrl = res.BaseUrl; }
-            if(res.IdmpServerAddress != "null") { initVar.IdmpServerAddress = res.IdmpServerAddress; }
-            if(res.SkmServerAddress != "null") { initVar.SkmServerAddress = res.SkmServerAddress; }
+            if(res.BaseUrl != "null") { config.BaseUrl = res.BaseUrl; }
+            if(res.IdmpServerAddress != "null") { config.IdmpServerAddress = res.IdmpServerAddress; }
+            if(res.SkmServerAddress != "null") { config.SkmServerAddress = res.SkmServerAddress; }
            
-            return initVar;
+            return config;
         }
 
         public static void Init()

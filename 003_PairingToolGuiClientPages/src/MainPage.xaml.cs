@@ -191,7 +191,7 @@ namespace PairingToolGuiClient.Pages
         /// Static, so one semaphore serialises toggle clicks across all MainPage instances. Unlike a
         /// Mutex, it doesn't let the UI thread, which already holds it, in a second time.
         /// </summary>
-        private static readonly SemaphoreSlim mutex = new SemaphoreSlim(1, 1);
+        private static readonly SemaphoreSlim toggleSemaphore = new SemaphoreSlim(1, 1);
 
         private void SettingsBtnClick(object sender, RoutedEventArgs args)
         {
@@ -434,9 +434,9 @@ namespace PairingToolGuiClient.Pages
         /// </summary>
         private async void ToggleBtnClick(object sender, RoutedEventArgs e)
         {
-            // The static mutex is shared by every MainPage instance, so only one toggle sequence
-            // runs at a time.
-            await mutex.WaitAsync();
+            // The static semaphore is shared by every MainPage instance, so only one toggle
+            // sequence runs at a time.
+            await toggleSemaphore.WaitAsync();
             try
             {
                 ToggleButton.IsEnabled = false;
@@ -494,7 +494,7 @@ namespace PairingToolGuiClient.Pages
             }
             finally
             {
-                mutex.Release();
+                toggleSemaphore.Release();
             }
         }
 

@@ -237,10 +237,10 @@ namespace PairingToolGuiClient.Pages
                     // draws each module 20 pixels wide. The code, its data and the bitmap are
                     // disposed once the PNG has been decoded.
                     using (var qrCode = new QRCode(qrGenerator.CreateQrCode(qrLink, QRCodeGenerator.ECCLevel.Q)))
-                    using (var qrCodeData = qrCode.GetGraphic(20))
+                    using (var qrCodeBitmap = qrCode.GetGraphic(20))
                     using (MemoryStream memory = new MemoryStream())
                     {
-                        qrCodeData.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
+                        qrCodeBitmap.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
                         // Save leaves the stream at its end, so it is rewound before the decoder reads
                         // it.
                         memory.Position = 0;

@@ -17,7 +17,7 @@ namespace Service.Utilities
     public static class UserInteractionMonitoring
     {
         private const int TOKEN_ALL_ACCESS = 0xF01FF;
-        private const int SecurityDelegation = 2;
+        private const int SecurityImpersonation = 2;
 
         [DllImport("kernel32.dll")]
         private static extern int WTSGetActiveConsoleSessionId();
@@ -221,7 +221,7 @@ namespace Service.Utilities
                 tokenHandle,
                 TOKEN_ALL_ACCESS,
                 IntPtr.Zero,
-                SecurityDelegation, //SecurityImpersonation=2,Impersonate token handle 
+                SecurityImpersonation, //SecurityImpersonation=2,Impersonate token handle 
                 1, //TokenPrimary = 1,
                 out dupToken))
             {

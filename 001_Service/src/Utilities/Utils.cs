@@ -20,7 +20,7 @@ namespace Service.Utilities
     public class Utils
     {
         private const int TOKEN_ALL_ACCESS = 0xF01FF;
-        private const int SecurityDelegation = 2;
+        private const int SecurityImpersonation = 2;
         [DllImport("kernel32.dll")]
         private static extern int WTSGetActiveConsoleSessionId();
 
